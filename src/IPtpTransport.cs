@@ -16,6 +16,6 @@ namespace ZendeNo
         /// <summary>
         /// Set of vendor PTP operation codes this transport knows how to send.
         /// </summary>
-        IReadOnlySet<ushort> VendorOpcodes { get; }
+        ISet<ushort> VendorOpcodes { get; }
     }
 }

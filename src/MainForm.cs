@@ -702,7 +702,7 @@ public sealed partial class MainForm : Form
         };
         if (job["mediaId"] == null) job.Remove("mediaId");
         if (job["mid"] == null) job.Remove("mid"); else MediaLinks.Set(path, job["mid"]!.GetValue<string>());
-        var res = await _outbox.Add(job, waitForDelivery: true);
+        var res = await _outbox.Add(job, waitFirstTry: true);
         if (Integrations.On("backup") && (a["backup"]?.GetValue<bool>() ?? false))
             await _outbox.Add(new JsonObject { ["type"] = "webdav", ["path"] = path, ["event"] = job["event"]?.DeepClone() }, false);
         return res;

@@ -367,7 +367,7 @@ public sealed class Outbox {
     if (!string.IsNullOrEmpty(secret)) {
       // Lowercase hex HMAC-SHA256 of the exact body string sent, keyed by the secret, so the
       // receiver can recompute it.
-      rq.Headers.Add("X-ZendeNo-Signature", "sha256=" + Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(body))).ToLowerInvariant());
+      rq.Headers.Add("X-ZendeNo-Signature", "sha256=" + Convert.ToHexString(new HMACSHA256(Encoding.UTF8.GetBytes(secret)).ComputeHash(Encoding.UTF8.GetBytes(body))).ToLowerInvariant());
     }
     using var r = await Http.SendAsync(rq);
     var code = (int)r.StatusCode;

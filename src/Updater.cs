@@ -16,7 +16,7 @@ namespace ZendeNo;
 /// </summary>
 internal static class Updater
 {
-    private const string Base = "https://updates.example";
+    private static string Base => Environment.GetEnvironmentVariable("ZENDENO_UPDATES") ?? "https://updates.example";
     /// <summary>
     /// Install passes no cancellation token, so the download is bounded only by this 10-minute
     /// timeout.
@@ -80,13 +80,13 @@ internal static class Updater
                    HttpCompletionOption.ResponseHeadersRead))
         {
             resp.EnsureSuccessStatusCode();
-            await using var src = await resp.Content.ReadAsStreamAsync();
-            await using var dst = File.Create(path);
+            using var src = await resp.Content.ReadAsStreamAsync();
+            using var dst = File.Create(path);
             await src.CopyToAsync(dst);
         }
         string got;
         // The hash is computed from the finished file, after the write stream has been closed.
-        await using (var fs = File.OpenRead(path))
+        using (var fs = File.OpenRead(path))
             got = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(fs))
                   .ToLowerInvariant();
         if (got != sha)

@@ -193,7 +193,7 @@ public static class Wpd
     public sealed class Transport : IPtpTransport, IDisposable
     {
         public string Name { get; }
-        public IReadOnlySet<ushort> VendorOpcodes { get; }
+        public ISet<ushort> VendorOpcodes { get; }
         /// <summary>
         /// The Transport owns this device object; Dispose closes and releases it.
         /// </summary>
