@@ -1,0 +1,71 @@
+// One MainForm for the tests, built as Program.Main builds it but not shown, so InitWeb (WebView2)
+// does not run; its outbox is made as InitWeb makes it. Call reaches the handlers that OnMessage
+// dispatches to, awaiting them when they are async.
+using System.Reflection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace System.Runtime.CompilerServices { sealed class ModuleInitializerAttribute : Attribute { } }
+
+namespace ZendeNo.Tests
+{
+
+static class Booth
+{
+    static MainForm? _form;
+    public static readonly List<JsonObject> Sent = new();
+
+    public static MainForm Form
+    {
+        get
+        {
+            if (_form != null) return _form;
+            _form = new MainForm();
+            var lic = (LicenseService)Get("_lic")!;
+            Set("_outbox", new Outbox(lic, o => { lock (Sent) Sent.Add(o); }));
+            return _form;
+        }
+    }
+
+    // Tests start from a fresh data folder (on Mono: /usr/share/ZendeNo), before any test runs.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Fresh()
+    {
+        foreach (var p in new[] { "store", "settings.json", "music" })
+        {
+            var f = Path.Combine(Paths.Data, p);
+            if (Directory.Exists(f)) Directory.Delete(f, true); else File.Delete(f);
+        }
+    }
+
+    public static object? Get(string field) => typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Form);
+    public static void Set(string field, object? value) => typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Form, value);
+
+    public static JsonNode? Call(string method, params object?[] args)
+    {
+        var m = typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!;
+        try
+        {
+            var form = Form;
+            // On a pool thread, so awaits inside the handler do not wait for this thread's (absent) message loop.
+            var r = Task.Run(() => { SynchronizationContext.SetSynchronizationContext(null); return m.Invoke(m.IsStatic ? null : form, args); }).GetAwaiter().GetResult();
+            if (r is Task t) { t.GetAwaiter().GetResult(); r = t.GetType().GetProperty("Result")?.GetValue(t); }
+            return r as JsonNode ?? (r is bool b ? JsonValue.Create(b) : null);
+        }
+        catch (TargetInvocationException e) { throw e.InnerException!; }
+    }
+
+    public static JsonObject Args(string json) => JsonNode.Parse(json)!.AsObject();
+
+    /// <summary>A saved photo of the given size, as the page saves one.</summary>
+    public static string SavePhoto(string ev, int w = 60, int h = 40)
+    {
+        using var bmp = new System.Drawing.Bitmap(w, h);
+        using (var g = System.Drawing.Graphics.FromImage(bmp)) g.Clear(System.Drawing.Color.CornflowerBlue);
+        using var ms = new MemoryStream();
+        bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+        var a = new JsonObject { ["dataUrl"] = "data:image/jpeg;base64," + Convert.ToBase64String(ms.ToArray()), ["kind"] = "photo", ["event"] = ev };
+        return Call("SaveMedia", a)!["path"]!.GetValue<string>();
+    }
+}
+}
