@@ -67,7 +67,7 @@ public static partial class PrintService
     /// </summary>
     internal static bool IsMultiUpPaper(string n) { return Regex.IsMatch(n, @"split|2 ?up|combo|for 6x4|3up|2 prints|^\s*PR\b|\)\s*[x×]\s*[2-9N]", RegexOptions.IgnoreCase); }
     internal static bool IsStripPaper(string n) { return Regex.IsMatch(n, @"2\s*[x×]\s*6|\(2 ?cut\)|2 ?inch|split|strip|2 prints", RegexOptions.IgnoreCase); }
-    internal static bool IsCutPaper(string n) { return Regex.IsMatch(n, @"cut", RegexOptions.IgnoreCase) && !Regex.IsMatch(n, @"no ?cut|uncut", RegexOptions.IgnoreCase); }
+    internal static bool IsCutPaper(string n) { return Regex.IsMatch(n, @"(?<![a-z])cut", RegexOptions.IgnoreCase) && !Regex.IsMatch(n, @"no ?cut|uncut", RegexOptions.IgnoreCase); }
 
     /// <summary>The single-photo 4x6 size for a printer: short edge 3.90..4.30 in, long edge 5.90..6.35 in. With cut the
     /// printer's strip paper wins when it has one.</summary>
@@ -96,7 +96,7 @@ public static partial class PrintService
     }
 
     // A chosen paper whose name marks a cut or strip size.
-    private static bool CutPaperName(string paper) => Regex.IsMatch(paper, @"2\s*[x×]\s*6|cut|split|strip|2 ?inch", RegexOptions.IgnoreCase);
+    private static bool CutPaperName(string paper) => Regex.IsMatch(paper, @"2\s*[x×]\s*6|(?<![a-z])cut|split|strip|2 ?inch", RegexOptions.IgnoreCase);
 
     /// <param name="paper">optional paper name chosen in Settings; empty picks a 4x6 (or strip) paper automatically</param>
     /// <param name="cut">print as a strip: the printer's cut paper, else the driver's saved cut settings</param>

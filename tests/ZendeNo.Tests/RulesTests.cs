@@ -92,5 +92,6 @@ public class RulesTests
         Assert.True(PrintService.IsCutPaper("4x6 cut"));
         Assert.False(PrintService.IsCutPaper("4x6 no cut"));
         Assert.False(PrintService.IsCutPaper("uncut 4x6"));
+        Assert.False(PrintService.IsCutPaper("Executive"));   // a word that only holds "cut"
     }
 }
