@@ -148,6 +148,17 @@ public class DslrTests
     }
 
     [Fact]
+    public void ListAndCameraDiagLeaveWpdAloneOffWindows()
+    {
+        Assert.Empty(DslrService.ListCameras());   // COM activation would abort the process here
+        var diag = Booth.Call("CameraDiag")!;
+        Assert.Empty(diag["devices"]!.AsArray());
+        Assert.Equal("WPD (portable devices) is Windows-only", (string?)diag["wpdError"]);
+        Assert.False((bool)diag["denied"]!);
+        Assert.NotNull(diag["dslr"]!["open"]);
+    }
+
+    [Fact]
     public async Task CaptureWithNoCameraOpenSaysSo()
     {
         var e = await Assert.ThrowsAsync<InvalidOperationException>(() => new DslrService((id, name) => new FakeEos()).Capture());
