@@ -5,10 +5,7 @@ using System.Reflection;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace System.Runtime.CompilerServices { sealed class ModuleInitializerAttribute : Attribute { } }
-
-namespace ZendeNo.Tests
-{
+namespace ZendeNo.Tests;
 
 static class Booth
 {
@@ -41,15 +38,23 @@ static class Booth
     public static object? Get(string field) => typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Form);
     public static void Set(string field, object? value) => typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Form, value);
 
+    // On a pool thread with no context: the thread that made the form keeps a Windows Forms
+    // context that no loop pumps here, where an await would never resume.
+    public static T Run<T>(Func<Task<T>> call) =>
+        Task.Run(() => { SynchronizationContext.SetSynchronizationContext(null); return call(); }).GetAwaiter().GetResult();
+
     public static JsonNode? Call(string method, params object?[] args)
     {
         var m = typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!;
+        var form = Form;
         try
         {
-            var form = Form;
-            // On a pool thread, so awaits inside the handler do not wait for this thread's (absent) message loop.
-            var r = Task.Run(() => { SynchronizationContext.SetSynchronizationContext(null); return m.Invoke(m.IsStatic ? null : form, args); }).GetAwaiter().GetResult();
-            if (r is Task t) { t.GetAwaiter().GetResult(); r = t.GetType().GetProperty("Result")?.GetValue(t); }
+            var r = Run(async () =>
+            {
+                var x = m.Invoke(m.IsStatic ? null : form, args);
+                if (x is Task t) { await t; x = t.GetType().GetProperty("Result")?.GetValue(t); }
+                return x;
+            });
             return r as JsonNode ?? (r is bool b ? JsonValue.Create(b) : null);
         }
         catch (TargetInvocationException e) { throw e.InnerException!; }
@@ -67,5 +72,4 @@ static class Booth
         var a = new JsonObject { ["dataUrl"] = "data:image/jpeg;base64," + Convert.ToBase64String(ms.ToArray()), ["kind"] = "photo", ["event"] = ev };
         return Call("SaveMedia", a)!["path"]!.GetValue<string>();
     }
-}
 }

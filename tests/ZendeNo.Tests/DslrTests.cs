@@ -95,24 +95,21 @@ public class DslrTests
         Assert.Equal(new byte[] { 0xFF, 0xD8 }, d.Frame().frame!.Take(2));
     }
 
-#pragma warning disable xUnit1031   // blocking on purpose: see the call below
     [Fact]
-    public void CaptureThroughTheBridgeSavesTheOriginal()
+    public async Task CaptureThroughTheBridgeSavesTheOriginal()
     {
         var f = new FakeEos();
-        using var d = Open(f).GetAwaiter().GetResult();
+        using var d = await Open(f);
         Booth.Set("_dslr", d);
         int released = 0;
         d.Released += () => Interlocked.Increment(ref released);
-        // Off the test thread: the form put the Windows Forms context there, which no loop pumps here.
-        var path = Task.Run(() => (string)Booth.Call("DslrCapture", new JsonObject { ["event"] = "Dslr Test" })!["path"]!).Result;
+        var path = (string)Booth.Call("DslrCapture", new JsonObject { ["event"] = "Dslr Test" })!["path"]!;
         Assert.Equal("_originals", Path.GetFileName(Path.GetDirectoryName(path)));
         Assert.Equal(f.Picture, File.ReadAllBytes(path));
         Assert.Equal(1, released);
         var epoch = d.Frame().epoch;   // live view runs again after the shot
         Assert.True(SpinWait.SpinUntil(() => d.Frame().epoch > epoch, 5000));
     }
-#pragma warning restore xUnit1031
 
     [Fact]
     public async Task Autofocus()

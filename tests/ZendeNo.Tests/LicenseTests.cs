@@ -11,12 +11,10 @@ public class LicenseTests
 
     public LicenseTests() => Environment.SetEnvironmentVariable("ZENDENO_API", Cloud.Url);
 
-    // On a pool thread with no context: the thread that made the form keeps a Windows Forms
-    // context with no message loop, where an await would never resume.
     static T Run<T>(Func<LicenseService, Task<T>> call)
     {
         var lic = Lic;
-        return Task.Run(() => { SynchronizationContext.SetSynchronizationContext(null); return call(lic); }).GetAwaiter().GetResult();
+        return Booth.Run(() => call(lic));
     }
 
     [Fact]
