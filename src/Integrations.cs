@@ -38,8 +38,7 @@ internal static class Integrations
         var ui = new JsonObject();
         foreach (var kv in All())
         {
-            var o = (JsonObject)(kv.Value?["fields"]?.DeepClone() ?? new JsonObject());
-            o["on"] = Flag(kv.Value);
+            var o = Plain(kv.Value);
             var set = new JsonObject();
             foreach (var s in kv.Value?["secrets"] as JsonObject ?? new JsonObject()) set[s.Key] = s.Value?.ToString().Length > 0;
             o["secrets"] = set;
@@ -65,8 +64,7 @@ internal static class Integrations
         var names = new JsonArray();
         foreach (var kv in All())
         {
-            var o = (JsonObject)(kv.Value?["fields"]?.DeepClone() ?? new JsonObject());
-            o["on"] = Flag(kv.Value);
+            var o = Plain(kv.Value);
             foreach (var s in kv.Value?["secrets"] as JsonObject ?? new JsonObject())
             {
                 o[s.Key] = Unprotect(s.Value?.ToString() ?? "") ?? "";
@@ -105,6 +103,14 @@ internal static class Integrations
         foreach (var n in names)
             if (!secrets.ContainsKey(n) && oldSecrets?[n] is JsonNode old) secrets[n] = old.DeepClone();
         return new JsonObject { ["on"] = Flag(cfg), ["fields"] = fields, ["secrets"] = secrets };
+    }
+
+    /// <summary>An entry's plain fields with its flag as "on", secrets not included.</summary>
+    private static JsonObject Plain(JsonNode? e)
+    {
+        var o = (JsonObject)(e?["fields"]?.DeepClone() ?? new JsonObject());
+        o["on"] = Flag(e);
+        return o;
     }
 
     private static bool Flag(JsonNode? e) => e?["on"] is JsonValue v && v.TryGetValue(out bool b) && b;

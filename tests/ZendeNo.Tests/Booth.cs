@@ -35,8 +35,8 @@ static class Booth
         }
     }
 
-    public static object? Get(string field) => typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Form);
-    public static void Set(string field, object? value) => typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(Form, value);
+    public static object? Get(string field, MainForm? form = null) => typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form ?? Form);
+    public static void Set(string field, object? value, MainForm? form = null) => typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form ?? Form, value);
 
     // On a pool thread with no context: the thread that made the form keeps a Windows Forms
     // context that no loop pumps here, where an await would never resume.

@@ -24,7 +24,7 @@ sealed class FakeEos : IPtpTransport
 
     public static byte[] Jpeg(int n) { var b = new byte[n]; b[0] = b[2] = b[n - 2] = 0xFF; b[1] = 0xD8; b[n - 1] = 0xD9; return b; }
     static PtpResult R(ushort code = Ptp.RC_OK, byte[]? data = null) => new(code, Array.Empty<uint>(), data ?? Array.Empty<byte>());
-    static byte[] Block(uint type, byte[] body)
+    public static byte[] Block(uint type, params byte[] body)
     {
         var b = new byte[8 + body.Length];
         BinaryPrimitives.WriteUInt32LittleEndian(b, (uint)b.Length);

@@ -55,27 +55,18 @@ public class RulesTests
         Assert.True(File.Exists(target + ".tmp"));
     }
 
-    static byte[] Block(uint type, params byte[] data)
-    {
-        var b = new byte[8 + data.Length];
-        BitConverter.GetBytes((uint)b.Length).CopyTo(b, 0);
-        BitConverter.GetBytes(type).CopyTo(b, 4);
-        data.CopyTo(b, 8);
-        return b;
-    }
-
     [Fact]
     public void CanonFramesAndEvents()
     {
         var jpeg = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 0xFF, 0xD9 };
-        Assert.Equal(jpeg, CanonEos.ExtractJpeg(Block(2, 9, 9, 9).Concat(Block(1, jpeg)).ToArray()));
+        Assert.Equal(jpeg, CanonEos.ExtractJpeg(FakeEos.Block(2, 9, 9, 9).Concat(FakeEos.Block(1, jpeg)).ToArray()));
         Assert.Equal(jpeg, CanonEos.ExtractJpeg(new byte[] { 0, 1 }.Concat(jpeg).Concat(new byte[] { 7 }).ToArray()));   // no blocks: the markers
-        Assert.Null(CanonEos.ExtractJpeg(Block(1, 1, 2, 3)));
+        Assert.Null(CanonEos.ExtractJpeg(FakeEos.Block(1, 1, 2, 3)));
 
         var added = new byte[16];
         BitConverter.GetBytes(0x1234u).CopyTo(added, 0);
         BitConverter.GetBytes(5000u).CopyTo(added, 12);
-        var ev = CanonEos.ParseEvents(Block(0xC189, 1, 2, 3, 4).Concat(Block(CanonEos.EV_ObjectAddedEx, added)).Concat(Block(0)).Concat(Block(CanonEos.EV_ObjectAddedEx, added)).ToArray());
+        var ev = CanonEos.ParseEvents(FakeEos.Block(0xC189, 1, 2, 3, 4).Concat(FakeEos.Block(CanonEos.EV_ObjectAddedEx, added)).Concat(FakeEos.Block(0)).Concat(FakeEos.Block(CanonEos.EV_ObjectAddedEx, added)).ToArray());
         Assert.Equal(2, ev.Count);   // the end record stops the walk
         Assert.Equal((0xC189u, 0u, 0u), (ev[0].Type, ev[0].Handle, ev[0].Size));
         Assert.Equal((CanonEos.EV_ObjectAddedEx, 0x1234u, 5000u), (ev[1].Type, ev[1].Handle, ev[1].Size));

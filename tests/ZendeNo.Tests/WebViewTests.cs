@@ -1,6 +1,5 @@
 // The start job and the live frames, through a MainForm shown on its own UI thread with the
 // WebView2 stand-in (headless Chromium) and the real page, wwwroot/index.html.
-using System.Reflection;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -19,7 +18,7 @@ public class WebViewTests
         {
             form = new MainForm();
             SynchronizationContext.SetSynchronizationContext(new FormContext(form));
-            var web = (WebView2)typeof(MainForm).GetField("_web", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+            var web = (WebView2)Booth.Get("_web", form)!;
             form.Load += async (_, _) =>
             {
                 while (web.CoreWebView2 == null) await Task.Yield();   // ahead of anything the navigation brings
@@ -63,7 +62,7 @@ public class WebViewTests
         var page = await Page(cw, "S.version && {href: location.href, version: S.version, event: S.settings.eventName, shown: $('#evName').textContent, valid: S.license.valid}");
         Assert.Equal("https://app.zendeno/index.html", (string?)page["href"]);
         Assert.Equal(LicenseService.AppVersion, (string?)page["version"]);
-        var set = (Settings)typeof(MainForm).GetField("_set", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+        var set = (Settings)Booth.Get("_set", form)!;
         Assert.Equal(set.EventName, (string?)page["event"]);
         Assert.Equal(set.EventName, (string?)page["shown"]);
         Assert.False((bool)page["valid"]!);
@@ -80,7 +79,7 @@ public class WebViewTests
         Assert.Equal("503 null null", (string?)await Page(cw, fetch));   // no camera open: no frame
         var dslr = new DslrService((_, _) => new FakeEos());
         Assert.True(await dslr.Open("usb#1", "Canon EOS Fake"));
-        typeof(MainForm).GetField("_dslr", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, dslr);
+        Booth.Set("_dslr", dslr, form);
         Assert.True(SpinWait.SpinUntil(() => dslr.Frame().epoch > 0, 5000));
         Assert.Matches(@"^200 image/jpeg [1-9]\d*$", (string?)await Page(cw, fetch));
     });
