@@ -6,7 +6,8 @@
  * frames included, runs on a worker and takes _op first, so only one reaches the camera at a time;
  * a capture therefore pauses the loop while live view is off for the shot. Close detaches the
  * session at once and disposes it on a worker after whatever operation is running. WPD is Windows
- * COM, so off Windows nothing here reaches Wpd.
+ * COM, so off Windows nothing here reaches Wpd; there a camera stand-in compiled in from stubs/ may
+ * list itself and answer its id.
  */
 using System.Diagnostics;
 using System.Text.Json.Nodes;
@@ -14,7 +15,7 @@ using System.Text.Json.Nodes;
 namespace ZendeNo;
 
 /// <summary>The DSLR behind dslr.* and the live frames at https://dslr.zendeno/.</summary>
-public sealed class DslrService : IDisposable
+public sealed partial class DslrService : IDisposable
 {
     /// <summary>COM activation aborts a Mono process outright, so Wpd is only called on Windows.</summary>
     static bool Windows => Environment.OSVersion.Platform == PlatformID.Win32NT;
@@ -37,16 +38,26 @@ public sealed class DslrService : IDisposable
     /// <summary>Raised on a worker when the shutter has gone, once per capture.</summary>
     public event Action? Released;
 
+    /// <summary>Filled in off Windows by the camera stand-in (stubs/); a Windows build has neither.</summary>
+    static partial void ListStandIn(JsonArray cameras);
+    static partial void OpenStandIn(string id, ref IPtpTransport? camera);
+
     public DslrService(Func<string, string, IPtpTransport>? open = null)
     {
-        _open = open ?? ((id, name) => Windows ? new Wpd.Transport(id, name) : throw new PlatformNotSupportedException("WPD cameras are Windows-only"));
+        _open = open ?? ((id, name) =>
+        {
+            if (Windows) return new Wpd.Transport(id, name);
+            IPtpTransport? camera = null;
+            OpenStandIn(id, ref camera);
+            return camera ?? throw new PlatformNotSupportedException("WPD cameras are Windows-only");
+        });
     }
 
-    /// <summary>The Canon bodies among the portable devices, as {id, name}; empty off Windows.</summary>
+    /// <summary>The Canon bodies among the portable devices, as {id, name}; off Windows only a stand-in, if any.</summary>
     public static JsonArray ListCameras()
     {
         var a = new JsonArray();
-        if (!Windows) return a;
+        if (!Windows) { ListStandIn(a); return a; }
         try
         {
             foreach (var d in Wpd.List())
