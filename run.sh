@@ -43,9 +43,12 @@ start)
     # The maker's cloud and update server, the venue's webhook receiver and mail server, on loopback.
     mkdir -p "$work/updates"
     [ -n "${ZENDENO_RELEASE:-}" ] && cp stubs/Installer/bin/Debug/net48/Installer.exe "$work/updates/ZendeNo-Setup-$ZENDENO_RELEASE.exe"
-    pkill -f "Peers.exe" 2>/dev/null || true
+    # A start before this one left its stand-ins running: end them by the pid it saved.
+    pid=$(cat "$work/peers.pid" 2>/dev/null || true)
+    if [ -n "$pid" ] && kill "$pid" 2>/dev/null; then while kill -0 "$pid" 2>/dev/null; do sleep 0.1; done; fi
     mono stubs/Peers/bin/Debug/net48/Peers.exe "$work/updates" "$work/peers-out" 8787 8788 2525 &
-    export ZENDENO_API=http://127.0.0.1:8787 ZENDENO_UPDATES=http://127.0.0.1:8787
+    echo $! > "$work/peers.pid"
+    export ZENDENO_API=http://127.0.0.1:8787 ZENDENO_UPDATES=http://127.0.0.1:8787 ZENDENO_CAMERA=1
     export PATH=$root/stubs/bin:$PATH ZENDENO_SHELL_LOG=$work/shell.log ZENDENO_INSTALLER_LOG=$work/installer.log
     # The booth's own screen: an Xvfb display (:99 unless DISPLAY names one).
     if [ -z "${DISPLAY:-}" ]; then
