@@ -43,7 +43,7 @@ public class EosStandIn : IPtpTransport
     bool _liveView, _pending;
     int _frames, _shots;
 
-    static PtpResult R(ushort code = Ptp.RC_OK, byte[]? data = null) => new(code, Array.Empty<uint>(), data ?? Array.Empty<byte>());
+    protected static PtpResult R(ushort code = Ptp.RC_OK, byte[]? data = null) => new(code, Array.Empty<uint>(), data ?? Array.Empty<byte>());
 
     /// <summary>A Canon data block: its length, its type, then the body.</summary>
     public static byte[] Block(uint type, params byte[] body)

@@ -25,11 +25,11 @@ sealed class FakeEos : EosStandIn
         if (op == CanonEos.OP_SetDevicePropValueEx)
         {
             uint prop = BinaryPrimitives.ReadUInt32LittleEndian(dataOut.AsSpan(4)), v = BinaryPrimitives.ReadUInt32LittleEndian(dataOut.AsSpan(8));
-            if (Refuse.Contains(prop)) return new(0x200F, Array.Empty<uint>(), Array.Empty<byte>());
+            if (Refuse.Contains(prop)) return R(0x200F);
             lock (Props) Props.Add((prop, v));
         }
-        if (op == CanonEos.OP_RemoteReleaseOn && Busy > 0) { Busy--; return new(Ptp.RC_DeviceBusy, Array.Empty<uint>(), Array.Empty<byte>()); }
-        if (op == CanonEos.OP_RemoteReleaseOn && NeverShoots) return new(Ptp.RC_OK, Array.Empty<uint>(), Array.Empty<byte>());
+        if (op == CanonEos.OP_RemoteReleaseOn && Busy > 0) { Busy--; return R(Ptp.RC_DeviceBusy); }
+        if (op == CanonEos.OP_RemoteReleaseOn && NeverShoots) return R();
         var r = base.Execute(op, a, dataOut, readData);
         if (op == CanonEos.OP_RemoteReleaseOn && Raw != null) Shot = Raw;
         return r;
