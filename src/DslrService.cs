@@ -18,7 +18,7 @@ namespace ZendeNo;
 public sealed partial class DslrService : IDisposable
 {
     /// <summary>COM activation aborts a Mono process outright, so Wpd is only called on Windows.</summary>
-    static bool Windows => Environment.OSVersion.Platform == PlatformID.Win32NT;
+    internal static bool Windows => Environment.OSVersion.Platform == PlatformID.Win32NT;
 
     readonly Func<string, string, IPtpTransport> _open;
     /// <summary>One camera operation at a time; async waiters are served in turn.</summary>

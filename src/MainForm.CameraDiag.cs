@@ -25,7 +25,7 @@ public sealed partial class MainForm
             ["dslr"] = _dslr.Status(),
         };
         var devices = new JsonArray();
-        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+        if (DslrService.Windows)
             try
             {
                 foreach (var d in Wpd.List())
