@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Builds ZendeNo with its stand-ins, starts the services its jobs reach on this machine (CUPS with
-# a PDF queue, nginx's WebDAV), then either runs every test or starts the booth:
+# a PDF queue, nginx's WebDAV, a trusted certificate for the mail stand-in), then either runs every
+# test or starts the booth:
 #   ./run.sh test    build, then the xunit tests under Mono and Xvfb (HOME is a temporary folder)
 #   ./run.sh start   build, start the loopback stand-ins (stubs/), then the booth under Xvfb
 set -euo pipefail
@@ -19,6 +20,15 @@ services() {
     # The venue's WebDAV share for backups.
     export ZENDENO_WEBDAV_ROOT=$work/webdav
     sh stubs/webdav/start.sh "$ZENDENO_WEBDAV_ROOT"
+    # The venue's mail server offers STARTTLS with a certificate for 127.0.0.1 that this machine trusts.
+    export ZENDENO_SMTP_CERT=$work/smtp.pfx
+    if [ ! -f "$ZENDENO_SMTP_CERT" ]; then
+        openssl req -x509 -newkey rsa:2048 -nodes -keyout "$work/smtp.key" -out "$work/smtp.crt" -days 3650 \
+            -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 2>/dev/null
+        openssl pkcs12 -export -legacy -inkey "$work/smtp.key" -in "$work/smtp.crt" -out "$ZENDENO_SMTP_CERT" -passout pass:
+    fi
+    trust=/usr/local/share/ca-certificates/zendeno-smtp.crt
+    cmp -s "$work/smtp.crt" "$trust" || { cp "$work/smtp.crt" "$trust"; update-ca-certificates >/dev/null; }
 }
 
 case "${1:-}" in
@@ -46,7 +56,7 @@ start)
     # A start before this one left its stand-ins running: end them by the pid it saved.
     pid=$(cat "$work/peers.pid" 2>/dev/null || true)
     if [ -n "$pid" ] && kill "$pid" 2>/dev/null; then while kill -0 "$pid" 2>/dev/null; do sleep 0.1; done; fi
-    mono stubs/Peers/bin/Debug/net48/Peers.exe "$work/updates" "$work/peers-out" 8787 8788 2525 &
+    mono stubs/Peers/bin/Debug/net48/Peers.exe "$work/updates" "$work/peers-out" 8787 8788 2525 "$ZENDENO_SMTP_CERT" &
     echo $! > "$work/peers.pid"
     export ZENDENO_API=http://127.0.0.1:8787 ZENDENO_UPDATES=http://127.0.0.1:8787 ZENDENO_CAMERA=1
     export PATH=$root/stubs/bin:$PATH ZENDENO_SHELL_LOG=$work/shell.log ZENDENO_INSTALLER_LOG=$work/installer.log

@@ -323,9 +323,9 @@ public sealed class Outbox {
     if (File.Exists(p) && new FileInfo(p).Length < 15_000_000) body.Attachments.Add(p);
     m.Body = body.ToMessageBody();
     using var c = new MailKit.Net.Smtp.SmtpClient();
-    // Port 465 uses TLS from the first byte; other ports upgrade with STARTTLS when the server
-    // offers it.
-    await c.ConnectAsync(host, port, port == 465 ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable);
+    // Port 465 uses TLS from the first byte; other ports must upgrade with STARTTLS, so a server
+    // that does not offer it gets neither the password nor the mail.
+    await c.ConnectAsync(host, port, port == 465 ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.StartTls);
     var userName = Integrations.Str("email", "user");
     // With no user configured, the login is the sender address; login happens only when a password
     // is set.

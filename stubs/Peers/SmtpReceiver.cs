@@ -1,12 +1,14 @@
 /*
- * Stand-in for the venue's mail server on loopback: plain SMTP (no TLS offered, so MailKit's
- * StartTlsWhenAvailable goes on in plain text). It takes EHLO/HELO, AUTH PLAIN and LOGIN (any
+ * Stand-in for the venue's mail server on loopback: SMTP that offers STARTTLS when it is given a
+ * certificate, and plain SMTP without one. It takes EHLO/HELO, STARTTLS, AUTH PLAIN and LOGIN (any
  * password is accepted, the user is kept), MAIL, RCPT, DATA (with dot-unstuffing), RSET, NOOP and
  * QUIT, and keeps each message in Messages and as an .eml file in its folder.
  */
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Collections.Concurrent;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -28,6 +30,7 @@ public sealed class SmtpReceiver : IDisposable
     static readonly Encoding Raw = Encoding.GetEncoding("ISO-8859-1"); // byte for byte
     readonly TcpListener _tcp;
     readonly ConcurrentQueue<Mail> _got = new();
+    readonly X509Certificate2? _cert;
     int _n;
 
     public string Folder { get; }
@@ -35,9 +38,10 @@ public sealed class SmtpReceiver : IDisposable
     /// <summary>Every message so far, oldest first.</summary>
     public List<Mail> Messages => _got.ToList();
 
-    /// <summary>Port 0 picks a free loopback port.</summary>
-    public SmtpReceiver(int port, string folder)
+    /// <summary>Port 0 picks a free loopback port; with a certificate, STARTTLS is offered.</summary>
+    public SmtpReceiver(int port, string folder, X509Certificate2? cert = null)
     {
+        _cert = cert;
         Folder = Directory.CreateDirectory(folder).FullName;
         _tcp = new TcpListener(IPAddress.Loopback, port);
     }
@@ -70,7 +74,7 @@ public sealed class SmtpReceiver : IDisposable
     void Session(TcpClient c)
     {
         using var _ = c;
-        using var s = c.GetStream();
+        Stream s = c.GetStream();
         var r = new StreamReader(s, Raw);
         var w = new StreamWriter(s, Raw) { NewLine = "\r\n", AutoFlush = true };
         string? user = null, from = null;
@@ -84,7 +88,14 @@ public sealed class SmtpReceiver : IDisposable
                 var arg = line.Length > verb.Length ? line.Substring(verb.Length + 1).Trim() : "";
                 switch (verb)
                 {
-                    case "EHLO": w.Write("250-127.0.0.1\r\n250-8BITMIME\r\n250 AUTH PLAIN LOGIN\r\n"); break;
+                    case "EHLO": w.Write("250-127.0.0.1\r\n250-8BITMIME\r\n" + (_cert != null && s is not SslStream ? "250-STARTTLS\r\n" : "") + "250 AUTH PLAIN LOGIN\r\n"); break;
+                    case "STARTTLS" when _cert != null && s is not SslStream:
+                        w.WriteLine("220 2.0.0 Ready to start TLS");
+                        var tls = new SslStream(s);
+                        tls.AuthenticateAsServer(_cert);
+                        s = tls; r = new StreamReader(s, Raw); w = new StreamWriter(s, Raw) { NewLine = "\r\n", AutoFlush = true };
+                        user = from = null; to.Clear();
+                        break;
                     case "HELO": w.WriteLine("250 127.0.0.1"); break;
                     case "AUTH":
                         var a = arg.Split(' ');
@@ -126,7 +137,8 @@ public sealed class SmtpReceiver : IDisposable
                 }
             }
         }
-        catch (Exception e) when (e is IOException or FormatException) { }
+        catch (Exception e) when (e is IOException or FormatException or System.Security.Authentication.AuthenticationException) { }
+        finally { s.Dispose(); }
     }
 
     static string Ask(StreamReader r, StreamWriter w, string prompt)

@@ -2,6 +2,7 @@
 // (stubs/Peers, in-process), nginx's WebDAV started by run.sh, and the cloud stand-in that
 // refuses every licence call.
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using ZendeNo.Peers;
 
@@ -11,7 +12,9 @@ public class DeliveriesTests
 {
     static readonly string Tmp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "deliveries")).FullName;
     static readonly WebhookReceiver Hook = new WebhookReceiver(0, Path.Combine(Tmp, "hook")).Start();
-    static readonly SmtpReceiver Smtp = new SmtpReceiver(0, Path.Combine(Tmp, "mail")).Start();
+    // run.sh makes the certificate and has this machine trust it.
+    static readonly SmtpReceiver Smtp = new SmtpReceiver(0, Path.Combine(Tmp, "mail"),
+        new X509Certificate2(Environment.GetEnvironmentVariable("ZENDENO_SMTP_CERT") ?? "/tmp/zendeno-run/smtp.pfx", "")).Start();
     static readonly string DavRoot = Environment.GetEnvironmentVariable("ZENDENO_WEBDAV_ROOT") ?? "/tmp/zendeno-run/webdav";
     static Outbox Box => (Outbox)Booth.Get("_outbox")!;
 
@@ -84,15 +87,23 @@ public class DeliveriesTests
         Assert.Equal("http_401", (string?)Test("backup")["msg"]);
     }
 
+    static void Email(int port) =>
+        Integrations.Save("email", new JsonObject { ["on"] = true, ["smtp"] = "127.0.0.1:" + port, ["sender"] = "booth@venue.test", ["user"] = "", ["password"] = "pw" }, new[] { "password" });
+
     [Fact]
-    public void EmailTestReachesTheMailServer()
+    public void EmailTestReachesTheMailServerOverStartTlsOnly()
     {
-        Integrations.Save("email", new JsonObject { ["on"] = true, ["smtp"] = "127.0.0.1:" + Smtp.Port, ["sender"] = "booth@venue.test", ["user"] = "", ["password"] = "pw" }, new[] { "password" });
+        Email(Smtp.Port);
         var n = Smtp.Messages.Count;
         Assert.True((bool)Test("email", """{"to":"guest@venue.test"}""")["ok"]!);
         var m = Smtp.Messages[n];
         Assert.Equal(("booth@venue.test", "booth@venue.test", "guest@venue.test"), (m.User, m.From, m.To.Single()));
         Assert.Contains("Test message from ZendeNo", m.Data);
+
+        using var plain = new SmtpReceiver(0, Path.Combine(Tmp, "plain")).Start();
+        Email(plain.Port);
+        Assert.Throws<NotSupportedException>(() => Test("email", """{"to":"guest@venue.test"}"""));
+        Assert.Empty(plain.Messages);
     }
 
     [Fact]
