@@ -371,10 +371,10 @@ public sealed class Outbox {
     }
     using var r = await Http.SendAsync(rq);
     var code = (int)r.StatusCode;
-    // Unlike Post, 409 here is permanent too; only 429 among 4xx retries, and
-    // EnsureSuccessStatusCode turns other non-2xx into a retry.
+    // Unlike Post, 409 here is permanent too; only 429 among 4xx retries, and other non-2xx
+    // statuses retry as http_NNN, not as offline, so the run goes on to the next job.
     if (code is >= 400 and < 500 and not 429) throw new PermanentException($"http_{(int)r.StatusCode}");
-    r.EnsureSuccessStatusCode(); // 5xx: the venue's server, retry
+    if (!r.IsSuccessStatusCode) throw new Exception($"http_{code}"); // 5xx: the venue's server, retry
   }
 
   static async Task DoWebdav(JsonObject job) {
@@ -398,10 +398,11 @@ public sealed class Outbox {
     };
     put.Headers.Authorization = auth;
     using var r = await Http.SendAsync(put);
-    // 401, 403 and 404 fail permanently; anything else outside 2xx, such as 5xx, is retried.
+    // 401, 403 and 404 fail permanently; anything else outside 2xx, such as 5xx, is retried as
+    // http_NNN.
     if (r.StatusCode is HttpStatusCode.Unauthorized or >= HttpStatusCode.Forbidden and <= HttpStatusCode.NotFound)
       throw new PermanentException($"http_{(int)r.StatusCode}"); // auth and paths will not sort themselves out
-    r.EnsureSuccessStatusCode();
+    if (!r.IsSuccessStatusCode) throw new Exception($"http_{(int)r.StatusCode}");
   }
 
   /// <summary>

@@ -63,7 +63,7 @@ public class DeliveriesTests
 
         Webhook("/status/503/hook");
         var j = Send(new JsonObject { ["type"] = "webhook", ["name"] = "t" });
-        Assert.Equal(("retry", 1), ((string?)j["state"], (int)j["tries"]!));
+        Assert.Equal(("retry", 1, "http_503"), ((string?)j["state"], (int)j["tries"]!, (string?)j["error"]));
         Assert.True(Box.Pending() > 0);
     }
 
