@@ -105,7 +105,7 @@ public sealed class CanonEos : IDisposable
     public static readonly uint[] ShutterCodes  = { 104, 107, 109, 112, 115, 117 };
 
     /// <summary>White balance values in picker order.</summary>
-    public static readonly uint[] WhiteBalanceCodes = { 0, 1, 5, 3, 6 };               // auto, daylight, shade, tungsten, fluorescent
+    public static readonly uint[] WhiteBalanceCodes = { 0, 1, 8, 3, 4 };               // auto, daylight, shade, tungsten, fluorescent
 
     /// <summary>
     /// Out-of-range picker indexes are clamped to the ends instead of throwing: with IsoCodes,

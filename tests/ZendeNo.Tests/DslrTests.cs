@@ -101,7 +101,7 @@ public class DslrTests
         var r = await d.SetExposure(true, 2, 1, 0, 4);
         Assert.Equal(new[] { "shutter" }, r["refused"]!.AsArray().Select(x => (string)x!));
         lock (f.Props)
-            Assert.Subset(new HashSet<(uint, uint)>(f.Props), new HashSet<(uint, uint)> { (CanonEos.PR_ISO, 88), (CanonEos.PR_Aperture, 40), (CanonEos.PR_WhiteBalance, 6) });
+            Assert.Subset(new HashSet<(uint, uint)>(f.Props), new HashSet<(uint, uint)> { (CanonEos.PR_ISO, 88), (CanonEos.PR_Aperture, 40), (CanonEos.PR_WhiteBalance, 4) });
     }
 
     [Fact]
