@@ -138,25 +138,26 @@ public sealed class Outbox {
             // A job with a missing or unknown type is failed permanently, never retried.
             default: throw new PermanentException("unknown job " + type);
           }
-          job["state"] = "done";
-          job["error"] = null;
+          lock (_gate) { job["state"] = "done"; job["error"] = null; }
         } catch (PermanentException ex) {
-          job["state"] = "failed";
-          job["error"] = ex.Message;
+          lock (_gate) { job["state"] = "failed"; job["error"] = ex.Message; }
           Log.Info("outbox", $"{type} failed: {ex.Message}");
         } catch (Exception ex) {
-          var tries = (job["tries"]?.GetValue<int>() ?? 0) + 1;
-          job["tries"] = tries;
-          // Each non-permanent error adds one try; a job failing with 199 tries reaches 200 and
-          // becomes failed.
-          job["state"] = tries >= 200 ? "failed" : "retry"; // keeps trying for a long while
-          // Network-level errors are recorded as "offline"; any other message, such as
-          // "no_license", is kept as is and still counts a try.
-          job["error"] = ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException ? "offline" : ex.Message;
+          lock (_gate) {
+            var tries = (job["tries"]?.GetValue<int>() ?? 0) + 1;
+            job["tries"] = tries;
+            // Each non-permanent error adds one try; a job failing with 199 tries reaches 200 and
+            // becomes failed.
+            job["state"] = tries >= 200 ? "failed" : "retry"; // keeps trying for a long while
+            // Network-level errors are recorded as "offline"; any other message, such as
+            // "no_license", is kept as is and still counts a try.
+            job["error"] = ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException ? "offline" : ex.Message;
+          }
         }
         // Saves after every job, so a crash mid-run loses at most the current job's result.
-        lock (_gate) Save();
-        _notify(new JsonObject { ["event"] = "outbox", ["job"] = job.DeepClone(), ["pending"] = Pending() });
+        JsonNode copy;
+        lock (_gate) { Save(); copy = job.DeepClone(); }
+        _notify(new JsonObject { ["event"] = "outbox", ["job"] = copy, ["pending"] = Pending() });
         // Stops at the first offline job; the jobs after it keep their state until the next
         // Process call from Add, RetryAll or start-up.
         if (job["error"]?.GetValue<string>() == "offline") break; // no network: try again on the next cycle
@@ -271,13 +272,17 @@ public sealed class Outbox {
       var emitId = job["mid"]?.GetValue<string>();
       if (emitId is { Length: > 0 }) rq.Headers.Add("x-mb-mid", emitId);
       var r = await Post(rq); // throws while offline => stays in the queue
-      job["mediaId"] = r["id"]?.GetValue<string>();
-      job["url"] = r["url"]?.GetValue<string>();
-      job["gallery"] = r["gallery"]?.GetValue<string>();
-      // Saves the upload result before emailing, so a crash or email error does not repeat the
-      // upload.
-      lock (_gate) { Save(); }
-      _notify(new JsonObject { ["event"] = "outbox", ["job"] = job.DeepClone(), ["pending"] = Pending() });
+      JsonNode copy;
+      lock (_gate) {
+        job["mediaId"] = r["id"]?.GetValue<string>();
+        job["url"] = r["url"]?.GetValue<string>();
+        job["gallery"] = r["gallery"]?.GetValue<string>();
+        // Saves the upload result before emailing, so a crash or email error does not repeat the
+        // upload.
+        Save();
+        copy = job.DeepClone();
+      }
+      _notify(new JsonObject { ["event"] = "outbox", ["job"] = copy, ["pending"] = Pending() });
     }
     // second part: email, only once per job
     var email = job["email"]?.GetValue<string>();
@@ -302,7 +307,7 @@ public sealed class Outbox {
           Content = new StringContent(req.ToJsonString(), Encoding.UTF8, "application/json"),
         });
       }
-      job["emailed"] = true;
+      lock (_gate) job["emailed"] = true;
     }
   }
 
