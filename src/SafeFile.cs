@@ -1,7 +1,7 @@
 /*
  * Moves a finished temporary file over its target in up to four attempts. A locked file waits 60
  * ms and retries, and a read-only target is cleared and replaced. Any other failure, or a fourth
- * IOException, is logged and leaves the .tmp file in place.
+ * IOException, is logged and thrown to the caller, leaving the .tmp file in place.
  */
 namespace ZendeNo;
 
@@ -18,9 +18,9 @@ static class SafeFile
             {
                 // Read-only target: lift the bit and put the new file in its place.
                 try { File.SetAttributes(target, FileAttributes.Normal); File.Delete(target); File.Move(tmp, target); break; }
-                catch (Exception e) { Log.Error(what + " save (kept in .tmp, read from there)", e); break; }
+                catch (Exception e) { Log.Error(what + " save (kept in .tmp)", e); throw; }
             }
-            catch (Exception e) { Log.Error(what + " save (kept in .tmp, read from there)", e); break; }
+            catch (Exception e) { Log.Error(what + " save (kept in .tmp)", e); throw; }
         }
     }
 }

@@ -51,7 +51,7 @@ public class RulesTests
         Assert.Equal("new", File.ReadAllText(target));
         Assert.False(File.Exists(target + ".tmp"));
         File.WriteAllText(target + ".tmp", "kept");
-        SafeFile.Replace(target + ".tmp", Path.Combine(dir, "missing", "t.json"), "test");   // cannot move: the .tmp stays
+        Assert.Throws<DirectoryNotFoundException>(() => SafeFile.Replace(target + ".tmp", Path.Combine(dir, "missing", "t.json"), "test"));   // cannot move: the .tmp stays
         Assert.True(File.Exists(target + ".tmp"));
     }
 
