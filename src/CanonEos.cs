@@ -74,7 +74,7 @@ public sealed class CanonEos : IDisposable
     /// Holds _io for the whole Execute call, so no other thread's request can split a request from
     /// its response. Callers pass read: true wherever they go on to use the returned Data.
     /// </summary>
-    private PtpResult X(ushort op, uint[] args, byte[]? dataOut = null, bool read = false)
+    private PtpResult Execute(ushort op, uint[] args, byte[]? dataOut = null, bool read = false)
     {
         lock (_io) return _t.Execute(op, args, dataOut, read);
     }
@@ -93,7 +93,7 @@ public sealed class CanonEos : IDisposable
         BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(0), 12);
         BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(4), prop);
         BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(8), value);
-        var r = X(OP_SetDevicePropValueEx, Array.Empty<uint>(), b);
+        var r = Execute(OP_SetDevicePropValueEx, Array.Empty<uint>(), b);
         // DeviceBusy is the only non-OK code that returns without throwing. Every other code
         // throws with the property in hex, e.g. "SetProp 0xD103=72: access denied".
         if (!r.Ok && r.Code != Ptp.RC_DeviceBusy) throw new PtpException($"SetProp 0x{prop:X4}={value}", r.Code);
@@ -144,9 +144,9 @@ public sealed class CanonEos : IDisposable
     {
         // Remote mode is entered before event mode. Either refusal throws and skips everything
         // after it, including the drain.
-        var r = X(OP_SetRemoteMode, new uint[] { 1 });
+        var r = Execute(OP_SetRemoteMode, new uint[] { 1 });
         if (!r.Ok) throw new PtpException("SetRemoteMode", r.Code);
-        r = X(OP_SetEventMode, new uint[] { 1 });
+        r = Execute(OP_SetEventMode, new uint[] { 1 });
         if (!r.Ok) throw new PtpException("SetEventMode", r.Code);
         // Polls until one poll returns no events, at most five times, so a camera that keeps
         // reporting cannot stall Start.
@@ -169,7 +169,7 @@ public sealed class CanonEos : IDisposable
         {
             // The response code is only logged, so a refusal here does not stop the rest of the
             // setup.
-            var w = X(OP_SetPCHDDCapacity, new uint[] { 0x0FFFFFFF, 0x00001000, 1 });
+            var w = Execute(OP_SetPCHDDCapacity, new uint[] { 0x0FFFFFFF, 0x00001000, 1 });
             Log.Info("ptp", $"SetPCHDDCapacity → 0x{w.Code:X4}");
         }
     }
@@ -195,7 +195,7 @@ public sealed class CanonEos : IDisposable
     /// <summary>Tells the body to stay awake. Returns the response code, or 0
     /// where the body does not offer the command.</summary>
     public ushort KeepOn()
-        => !Supports(OP_KeepDeviceOn) ? (ushort)0 : X(OP_KeepDeviceOn, Array.Empty<uint>()).Code;
+        => !Supports(OP_KeepDeviceOn) ? (ushort)0 : Execute(OP_KeepDeviceOn, Array.Empty<uint>()).Code;
 
     public void StopLiveView()
     {
@@ -208,7 +208,7 @@ public sealed class CanonEos : IDisposable
     {
         // Busy and not-ready both give null, so a preview loop can simply skip that tick. Other
         // codes throw. A reply with no JPEG in it also gives null through ExtractJpeg.
-        var r = X(OP_GetViewFinderData, new uint[] { 0x0020_0000, 0, 0 }, null, read: true);
+        var r = Execute(OP_GetViewFinderData, new uint[] { 0x0020_0000, 0, 0 }, null, read: true);
         if (r.Code == Ptp.RC_DeviceBusy || r.Code == Ptp.RC_CANON_NotReady) return null;
         if (!r.Ok) throw new PtpException("GetViewFinderData", r.Code);
         return ExtractJpeg(r.Data);
@@ -254,7 +254,7 @@ public sealed class CanonEos : IDisposable
     {
         // A non-OK reply counts as no events, so the drain loops in Start and Capture stop on an
         // error just as on an empty queue.
-        var r = X(OP_GetEvent, Array.Empty<uint>(), null, read: true);
+        var r = Execute(OP_GetEvent, Array.Empty<uint>(), null, read: true);
         if (!r.Ok) return new();
         return ParseEvents(r.Data);
     }
@@ -288,7 +288,7 @@ public sealed class CanonEos : IDisposable
     public bool Autofocus()
     {
         if (!Supports(OP_DoAf)) { Log.Info("ptp", "DoAf not offered by this body"); return false; }
-        var r = X(OP_DoAf, Array.Empty<uint>());
+        var r = Execute(OP_DoAf, Array.Empty<uint>());
         Log.Info("ptp", $"0x9154 DoAf → 0x{r.Code:X4}");
         return r.Ok;
     }
@@ -350,7 +350,7 @@ public sealed class CanonEos : IDisposable
             {
                 // Bodies without the press and release pair get one RemoteRelease, and the picture
                 // is then awaited below.
-                var r = X(OP_RemoteRelease, Array.Empty<uint>());
+                var r = Execute(OP_RemoteRelease, Array.Empty<uint>());
                 if (!r.Ok) throw new PtpException("RemoteRelease", r.Code);
             }
 
@@ -375,7 +375,7 @@ public sealed class CanonEos : IDisposable
         // busy exception. Any other non-OK code throws at once.
         for (int i = 0; i < 20; i++)
         {
-            var r = X(op, p2 == null ? new[] { p } : new[] { p, p2.Value });
+            var r = Execute(op, p2 == null ? new[] { p } : new[] { p, p2.Value });
             Log.Info("ptp", $"0x{op:X4}({p}) → 0x{r.Code:X4}");
             if (r.Ok) return;
             if (r.Code != Ptp.RC_DeviceBusy) throw new PtpException("Shutter", r.Code);
@@ -433,7 +433,7 @@ public sealed class CanonEos : IDisposable
                 // Example: size 2,500,000 is read in parts of 1,048,576, 1,048,576 and 402,848
                 // bytes at offsets 0, 1,048,576 and 2,097,152.
                 uint want = Math.Min(1024 * 1024, size - offset);
-                var part = X(OP_GetPartialObject, new[] { handle, offset, want }, null, read: true);
+                var part = Execute(OP_GetPartialObject, new[] { handle, offset, want }, null, read: true);
                 if (!part.Ok) throw new PtpException("GetPartialObject", part.Code);
                 // An empty part ends the loop so a camera that stops sending cannot spin it
                 // forever; the result is then shorter than size.
@@ -447,13 +447,13 @@ public sealed class CanonEos : IDisposable
         }
         else
         {
-            var r = X(OP_GetObject, new[] { handle }, null, read: true);
+            var r = Execute(OP_GetObject, new[] { handle }, null, read: true);
             if (!r.Ok) throw new PtpException("GetObject", r.Code);
             jpg = r.Data;
         }
         // Sent on both paths; its code and any exception are ignored, and the bytes are returned
         // regardless.
-        try { X(OP_TransferComplete, new[] { handle }); } catch (Exception) { }
+        try { Execute(OP_TransferComplete, new[] { handle }); } catch (Exception) { }
         return jpg;
     }
 
@@ -467,7 +467,7 @@ public sealed class CanonEos : IDisposable
         try { StopLiveView(); } catch (Exception) { }
         // Event mode is released before remote mode, the reverse of Start. Both share one try, so
         // if the first throws the second is skipped.
-        try { X(OP_SetEventMode, new uint[] { 0 }); X(OP_SetRemoteMode, new uint[] { 0 }); } catch (Exception) { }
+        try { Execute(OP_SetEventMode, new uint[] { 0 }); Execute(OP_SetRemoteMode, new uint[] { 0 }); } catch (Exception) { }
         // Disposed last and outside any try, so an exception from the transport reaches the
         // caller.
         _t.Dispose();
