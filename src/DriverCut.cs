@@ -32,16 +32,12 @@ public static partial class DriverCut
     /// </summary>
     private record Caps(XElement Feature, string On, string Off, XElement Root);
 
-    /// <summary>
-    /// The Print Ticket calls below pass scope and base type as the literals 2 and 0, which are the
-    /// values of JobScope and UserDefaultDevmode.
-    /// </summary>
+    /// <summary>Scope and base type the Print Ticket calls below pass.</summary>
     private const int JobScope = 2;
     private const int UserDefaultDevmode = 0;
     /// <summary>
     /// DocumentProperties mode bits: OUT writes the result DEVMODE to the output buffer, IN_BUFFER
-    /// merges the input DEVMODE first, and IN_PROMPT shows the driver dialog. The setup code
-    /// combines them as the literals 2|8|4 and 2|8.
+    /// merges the input DEVMODE first, and IN_PROMPT shows the driver dialog.
     /// </summary>
     private const int DM_OUT_BUFFER = 2;
     private const int DM_IN_PROMPT = 4;
@@ -284,11 +280,11 @@ public static partial class DriverCut
     /// sets the driver's off option.</summary>
     public static Result Apply(PrinterSettings ps, PageSettings pg, bool on)
     {
-        // Each handle is released in finally: outMem through PTReleaseMemory, inHder through
+        // Each handle is released in finally: outMem through PTReleaseMemory, inHdevmode through
         // GlobalFree, and the provider through PTCloseProvider.
-        IntPtr provider = IntPtr.Zero, inHder = IntPtr.Zero, outMem = IntPtr.Zero;
+        IntPtr provider = IntPtr.Zero, inHdevmode = IntPtr.Zero, outMem = IntPtr.Zero;
         string feature = "", option = "";
-        byte[]? out0 = null;
+        byte[]? converted = null;
         try
         {
             CoInitializeEx(IntPtr.Zero, 0);
@@ -304,13 +300,13 @@ public static partial class DriverCut
             if (option.Length == 0) return new(false, feature, "", null, "no off option");
 
             // 1) job devmode -> base ticket
-            inHder = ps.GetHdevmode(pg);
-            var p = GlobalLock(inHder);
+            inHdevmode = ps.GetHdevmode(pg);
+            var p = GlobalLock(inHdevmode);
             var baseTicket = NewStream();
             // Passes the full size, including driver-extra bytes, so the driver's private settings
             // reach the base ticket.
-            try { Check(PTConvertDevModeToPrintTicket(provider, DevmodeSize(p), p, 2, baseTicket), "PTConvertDevModeToPrintTicket", null); }
-            finally { GlobalUnlock(inHder); }
+            try { Check(PTConvertDevModeToPrintTicket(provider, DevmodeSize(p), p, JobScope, baseTicket), "PTConvertDevModeToPrintTicket", null); }
+            finally { GlobalUnlock(inHdevmode); }
 
             // 2) delta = state with just our feature/option
             var root = new XElement(Psf + "PrintTicket", new XAttribute("version", "1"));
@@ -328,7 +324,7 @@ public static partial class DriverCut
             var merged = NewStream();
             // The driver may change other options, or drop ours, to satisfy its constraints. With
             // on false, the merged result is used even if the off option did not survive.
-            Check(PTMergeAndValidatePrintTicket(provider, baseTicket, deltaStream, 2, merged, out var valErr),
+            Check(PTMergeAndValidatePrintTicket(provider, baseTicket, deltaStream, JobScope, merged, out var valErr),
                   "PTMergeAndValidatePrintTicket", valErr);
 
             // Did the driver keep the cut for this settings combination? If not, apply nothing.
@@ -339,42 +335,42 @@ public static partial class DriverCut
             Rewind(merged);
             // The returned memory belongs to the provider and is released in finally after it has
             // been copied.
-            Check(PTConvertPrintTicketToDevMode(provider, merged, 0, 2, out var outSize, out outMem, out var err2),
+            Check(PTConvertPrintTicketToDevMode(provider, merged, UserDefaultDevmode, JobScope, out var outSize, out outMem, out var err2),
                   "PTConvertPrintTicketToDevMode", err2);
 
-            out0 = new byte[(int)outSize];
+            converted = new byte[(int)outSize];
             // The managed copy lets Result.Devmode outlive the provider memory.
-            Marshal.Copy(outMem, out0, 0, (int)outSize);
+            Marshal.Copy(outMem, converted, 0, (int)outSize);
 
             // Into the job devmode; the paper size is kept as it was.
-            IntPtr outHder = GlobalAlloc(0x0002, outSize);
+            IntPtr outHdevmode = GlobalAlloc(0x0002, outSize);
             // Even on this failure the converted bytes are returned to the caller.
-            if (outHder == IntPtr.Zero) return new(false, feature, option, out0, "GlobalAlloc failed");
+            if (outHdevmode == IntPtr.Zero) return new(false, feature, option, converted, "GlobalAlloc failed");
             try
             {
-                var op = GlobalLock(outHder);
-                Marshal.Copy(out0, 0, op, (int)outSize);
+                var op = GlobalLock(outHdevmode);
+                Marshal.Copy(converted, 0, op, (int)outSize);
                 // The block is unlocked before SetHdevmode reads it.
-                GlobalUnlock(outHder);
+                GlobalUnlock(outHdevmode);
 
                 var sizeBefore = pg.PaperSize;
-                ps.SetHdevmode(outHder);
-                pg.SetHdevmode(outHder);
+                ps.SetHdevmode(outHdevmode);
+                pg.SetHdevmode(outHdevmode);
                 // Compares by PaperName only, and puts back the previous PaperSize when the new
                 // DEVMODE changed it.
                 if (pg.PaperSize.PaperName != sizeBefore.PaperName) pg.PaperSize = sizeBefore;
             }
-            finally { GlobalFree(outHder); }
+            finally { GlobalFree(outHdevmode); }
 
             // Only the on case is logged.
             if (on) Log.Info("print.cut", $"{ps.PrinterName}: driver cut '{feature}'='{option}' set in the job");
-            return new(true, feature, option, out0, "");
+            return new(true, feature, option, converted, "");
         }
-        catch (Exception ex) { Log.Error("print.cut", ex); return new(false, feature, option, out0, ex.GetType().Name + ": " + ex.Message); }
+        catch (Exception ex) { Log.Error("print.cut", ex); return new(false, feature, option, converted, ex.GetType().Name + ": " + ex.Message); }
         finally
         {
             if (outMem != IntPtr.Zero) PTReleaseMemory(outMem);
-            if (inHder != IntPtr.Zero) GlobalFree(inHder);
+            if (inHdevmode != IntPtr.Zero) GlobalFree(inHdevmode);
             if (provider != IntPtr.Zero) PTCloseProvider(provider);
         }
     }
@@ -432,7 +428,7 @@ public static partial class DriverCut
             buf = Marshal.AllocHGlobal(devmode.Length);
             Marshal.Copy(devmode, 0, buf, devmode.Length);
             var ticket = NewStream();
-            Check(PTConvertDevModeToPrintTicket(provider, (uint)devmode.Length, buf, 2, ticket), "PTConvertDevModeToPrintTicket");
+            Check(PTConvertDevModeToPrintTicket(provider, (uint)devmode.Length, buf, JobScope, ticket), "PTConvertDevModeToPrintTicket");
             return Has(Xml(ticket), (string?)c.Feature.Attribute("name")!, c.On);
         }
         catch (Exception ex) { Log.Error("print.setup", ex); return null; }

@@ -57,7 +57,7 @@ public static partial class DriverCut
             pOut = Marshal.AllocHGlobal(sz + 8192);
             // Fills pIn with the driver's current settings, so there is valid input when nothing
             // was saved before.
-            if (DocumentProperties(IntPtr.Zero, ph, printer, pIn, IntPtr.Zero, 2) < 0)
+            if (DocumentProperties(IntPtr.Zero, ph, printer, pIn, IntPtr.Zero, DM_OUT_BUFFER) < 0)
                 throw new InvalidOperationException("The printer driver gave no settings");
 
             var cap = Captured(printer);
@@ -67,7 +67,7 @@ public static partial class DriverCut
 
             // Combines the OUT, IN_BUFFER and IN_PROMPT bits. Any return other than 1 (the OK
             // button), error included, is reported as cancel.
-            if (DocumentProperties(owner, ph, printer, pOut, pIn, 2 | 8 | 4) != 1)
+            if (DocumentProperties(owner, ph, printer, pOut, pIn, DM_OUT_BUFFER | DM_IN_BUFFER | DM_IN_PROMPT) != 1)
                 return new() { ["ok"] = false, ["state"] = "cancel", ["text"] = "" };
 
             var size = (int)DevmodeSize(pOut);
@@ -136,9 +136,9 @@ public static partial class DriverCut
                 pIn = Marshal.AllocHGlobal(cells);
                 Marshal.Copy(merge, 0, pIn, merge.Length);
             }
-            // Mode 2 reads the printer's current DEVMODE. Mode 2|8 lets the driver merge the given
-            // bytes over it, with no prompt.
-            if (DocumentProperties(IntPtr.Zero, ph, printer, pOut, pIn, merge is null ? 2 : 2 | 8) < 0) return null;
+            // OUT_BUFFER alone reads the printer's current DEVMODE. With IN_BUFFER the driver merges
+            // the given bytes over it, with no prompt.
+            if (DocumentProperties(IntPtr.Zero, ph, printer, pOut, pIn, merge is null ? DM_OUT_BUFFER : DM_OUT_BUFFER | DM_IN_BUFFER) < 0) return null;
             var size = (int)DevmodeSize(pOut);
             // Rejects a header size below 220 or beyond the buffer.
             if (size < 220 || size > cells) return null;
@@ -211,9 +211,9 @@ public static partial class DriverCut
                 return StateReply("rejected", sig);
             }
 
-            var path2 = CapPath(printer);   // same per-printer file as Setup
-            File.WriteAllBytes(path2 + ".tmp", merged);
-            SafeFile.Replace(path2 + ".tmp", path2, "strip settings");
+            var stripPath = CapPath(printer);   // same per-printer file as Setup
+            File.WriteAllBytes(stripPath + ".tmp", merged);
+            SafeFile.Replace(stripPath + ".tmp", stripPath, "strip settings");
             lock (Gate) ReadyCache.Remove(printer);   // strip-ready cache: stale without this
             Log.Info("print.setup", $"{printer}: strip settings taken from the template {sig} ({merged.Length} bytes)");
             return StateReply("ready", sig);
@@ -244,7 +244,7 @@ public static partial class DriverCut
             var ticket = NewStream();
             // The lock is released even when conversion throws, before the finally frees the
             // handle.
-            try { Check(PTConvertDevModeToPrintTicket(provider, DevmodeSize(p), p, 2, ticket), "PTConvertDevModeToPrintTicket"); }
+            try { Check(PTConvertDevModeToPrintTicket(provider, DevmodeSize(p), p, JobScope, ticket), "PTConvertDevModeToPrintTicket"); }
             finally { GlobalUnlock(cur); }
             return Has(Xml(ticket), feature, option);
         }
