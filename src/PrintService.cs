@@ -49,7 +49,7 @@ public static partial class PrintService
                 var cutBy = "";
                 // A named strip or cut paper is preferred, and is reported as "paper:" plus its
                 // name. Only when the printer has none is the driver asked for a cut option.
-                try { var strip = Split(ps); cutBy = strip != null ? "paper:" + strip.PaperName : DriverCut.Probe(name); } catch { }
+                try { var strip = StripPaper(ps); cutBy = strip != null ? "paper:" + strip.PaperName : DriverCut.Probe(name); } catch { }
                 var cutReady = false;
                 // Readiness is checked only for driver options, marked by the "option:" prefix, so
                 // printers that cut by paper always report false here.
@@ -79,7 +79,7 @@ public static partial class PrintService
         var all = ps.PaperSizes.Cast<PaperSize>().Where(is4x6).ToList();
         // With cut, any strip paper is returned even if it is not 4x6 sized. The 4x6 list is used
         // only when no strip paper is found, and the result is null when no paper fits.
-        if (cut) { var v = Split(ps); if (v != null) return v; }
+        if (cut) { var v = StripPaper(ps); if (v != null) return v; }
         // a paper named 6x4/4x6 first, then any other; papers that print several photos per page (2up/3up) are never picked
         return all.FirstOrDefault(p => !IsMultiUpPaper(p.PaperName) && Regex.IsMatch(p.PaperName, @"^\s*\(?\s*(6x4|4x6)\b", RegexOptions.IgnoreCase))
                ?? all.FirstOrDefault(p => !IsMultiUpPaper(p.PaperName));
@@ -87,7 +87,7 @@ public static partial class PrintService
 
     /// <summary>The printer's strip paper: one named as a 2x6, 2inch, strip or split paper, else any paper named with a cut
     /// (not 'no cut' or 'uncut').</summary>
-    public static PaperSize? Split(PrinterSettings ps)
+    public static PaperSize? StripPaper(PrinterSettings ps)
     {
         var all = ps.PaperSizes.Cast<PaperSize>().ToList();
         // All strip-named papers are tried before any paper that is merely cut-named, whatever
@@ -103,7 +103,7 @@ public static partial class PrintService
     /// <param name="boost">software brightness, 0 = none, 1..5 each lift the image gamma a step</param>
     /// <returns>a report of the job: printer, paper, orientation, image size, copies and how it was cut</returns>
     public static Task<string> Print(string imagePath, string? printer, string? paper, int copies, bool cut = false, int boost = 0)
-        => Task.Run(() => { var he = new PrintService.PrintJob(); he.imagePath = imagePath; he.printer = printer; he.copies = copies; he.cut = cut; he.paper = paper; he.boost = boost; return he.Run(); });
+        => Task.Run(() => { var job = new PrintJob(); job.imagePath = imagePath; job.printer = printer; job.copies = copies; job.cut = cut; job.paper = paper; job.boost = boost; return job.Run(); });
 
     /// <summary>
     /// The copy count is clamped inside Run, before PageRenderer reads it to stop paging.
@@ -111,12 +111,12 @@ public static partial class PrintService
     private sealed class PrintJob { public string imagePath; public string? printer; public int copies; public bool cut; public string? paper; public int boost;
         internal string Run()
         {
-            var cop = new PrintService.PageRenderer();
-            cop.Job = this;
+            var renderer = new PageRenderer();
+            renderer.Job = this;
             using var raw = Image.FromFile(imagePath);
             // Only this copy is drawn and disposed in the finally block. The file image stays open
             // until Run returns.
-            cop.img = new Bitmap(raw);
+            renderer.img = new Bitmap(raw);
             try
             {
                 using var doc = new PrintDocument();
@@ -124,7 +124,7 @@ public static partial class PrintService
                 if (!string.IsNullOrWhiteSpace(printer)) doc.PrinterSettings.PrinterName = printer;
                 if (!doc.PrinterSettings.IsValid) throw new InvalidOperationException("Printer not found: " + printer);
                 var name = doc.PrinterSettings.PrinterName;
-                var st = PrintService.Status(name);
+                var st = Status(name);
                 // Only an explicit false in "ok" stops the job. A missing or non-boolean status
                 // lets printing go ahead.
                 if (st["ok"]?.GetValue<bool>() == false) throw new InvalidOperationException("Printer " + name + ": " + st["text"]);
@@ -134,15 +134,15 @@ public static partial class PrintService
                 // by PageRenderer.
                 doc.PrinterSettings.Copies = 1;
 
-                var cutPaper = cut ? PrintService.Split(doc.PrinterSettings) : null;
-                var chosenCut = !string.IsNullOrWhiteSpace(paper) && PrintService.CutPaperName(paper);
+                var cutPaper = cut ? StripPaper(doc.PrinterSettings) : null;
+                var chosenCut = !string.IsNullOrWhiteSpace(paper) && CutPaperName(paper);
                 var cutNote = cut ? "" : "off";
-                DriverCut.UserDefault? rd = null;
+                DriverCut.UserDefault? userDefault = null;
                 // The strip paper overrides a chosen paper only when the chosen name is not itself
                 // a cut paper. A chosen cut paper is kept and reported as the cut.
                 if (cutPaper != null && !chosenCut) { doc.DefaultPageSettings.PaperSize = cutPaper; cutNote = "paper '" + cutPaper.PaperName + "'"; Log.Info("print.cut", name + ": strip on '" + cutPaper.PaperName + "'" + " (asked '" + paper + "')"); }
                 else if (!string.IsNullOrWhiteSpace(paper)) { PaperSize? keep = null; foreach (PaperSize p in doc.PrinterSettings.PaperSizes) if (p.PaperName == paper) { keep = p; break; } if (keep == null) throw new InvalidOperationException("Paper \"" + paper + "\" not found on " + name + ". Choose the paper again in Settings."); doc.DefaultPageSettings.PaperSize = keep; if (chosenCut) cutNote = "paper '" + paper + "'"; }
-                else { var size = PrintService.Auto4x6(doc.PrinterSettings, cut); if (size != null) doc.DefaultPageSettings.PaperSize = size; }
+                else { var size = Auto4x6(doc.PrinterSettings, cut); if (size != null) doc.DefaultPageSettings.PaperSize = size; }
 
                 // no strip paper: the cut has to come from the driver's own settings, saved from its dialog
                 var driverCut = cut && cutPaper == null && !chosenCut;
@@ -175,7 +175,7 @@ public static partial class PrintService
                 }
                 if (cut) Log.Info("print.cut", name + ": " + cutNote);
 
-                var img = cop.img;
+                var img = renderer.img;
                 var pNow = doc.DefaultPageSettings.PaperSize;
                 // Landscape is set when the image and the paper disagree in orientation, and never
                 // on square paper. For example, a 1800x1200 image on 400x600 paper gives landscape
@@ -185,25 +185,25 @@ public static partial class PrintService
                 doc.OriginAtMargins = false;
                 // The page counter is reset so that the copy count starts from the first page of
                 // this job.
-                cop.page = 0;
-                doc.PrintPage += new PrintPageEventHandler(cop.PrintPage);
+                renderer.page = 0;
+                doc.PrintPage += renderer.PrintPage;
                 try { doc.Print(); }
-                finally { rd?.Restore(); }
-                var report = "'" + name + "' paper '" + pNow.PaperName + "' " + pNow.Width + "x" + pNow.Height + " landscape=" + doc.DefaultPageSettings.Landscape + " image " + cop.img.Width + "x" + cop.img.Height + " x" + copies + " " + (cut ? "strip" : "photo") + " · cut: " + cutNote;
+                finally { userDefault?.Restore(); }
+                var report = "'" + name + "' paper '" + pNow.PaperName + "' " + pNow.Width + "x" + pNow.Height + " landscape=" + doc.DefaultPageSettings.Landscape + " image " + renderer.img.Width + "x" + renderer.img.Height + " x" + copies + " " + (cut ? "strip" : "photo") + " · cut: " + cutNote;
                 Log.Info("print", Path.GetFileName(imagePath) + " " + report);
                 return report;
             }
-            finally { cop.img?.Dispose(); }
+            finally { renderer.img?.Dispose(); }
         }
     }
-    private sealed class PageRenderer { public Bitmap img; public int page; public PrintService.PrintJob Job;
-        internal void PrintPage(object oa, PrintPageEventArgs e)
+    private sealed class PageRenderer { public Bitmap img; public int page; public PrintJob Job;
+        internal void PrintPage(object sender, PrintPageEventArgs e)
         {
-            Graphics h = e.Graphics;
-            h.InterpolationMode = InterpolationMode.HighQualityBicubic; h.PixelOffsetMode = PixelOffsetMode.HighQuality; h.CompositingQuality = CompositingQuality.HighQuality;
+            Graphics g = e.Graphics;
+            g.InterpolationMode = InterpolationMode.HighQualityBicubic; g.PixelOffsetMode = PixelOffsetMode.HighQuality; g.CompositingQuality = CompositingQuality.HighQuality;
             // Shifting by the hard margins puts the origin at the physical corner of the sheet, so
             // PageBounds can be drawn edge to edge.
-            h.TranslateTransform(-e.PageSettings.HardMarginX, -e.PageSettings.HardMarginY);
+            g.TranslateTransform(-e.PageSettings.HardMarginX, -e.PageSettings.HardMarginY);
             var b = e.PageBounds;
             Image draw = img;
             Bitmap rot = null;
@@ -214,7 +214,7 @@ public static partial class PrintService
             // example, a 1800x1000 image on 600x400 bounds gives scale max(0.333, 0.4) = 0.4, a
             // 720x400 draw, and x = -60.
             var scale = Math.Max((float)b.Width / draw.Width, (float)b.Height / draw.Height);
-            var w = draw.Width * scale; var ht = draw.Height * scale;
+            var w = draw.Width * scale; var h = draw.Height * scale;
             using var ia = new ImageAttributes();
             // Mirrored tiling gives bicubic sampling at the image edges real pixels to read, so no
             // pale fringe appears on the borders.
@@ -222,8 +222,8 @@ public static partial class PrintService
             // A gamma below 1 brightens the image. Boost 1 gives 1/1.08 ≈ 0.93, and boost 5 (or
             // anything higher, after clamping) gives 1/1.4 ≈ 0.71.
             if (Job.boost > 0) ia.SetGamma(1f / (1f + 0.08f * Math.Clamp(Job.boost, 0, 5)), ColorAdjustType.Bitmap);
-            var dst = new Rectangle((int)Math.Round(b.X + (b.Width - w) / 2), (int)Math.Round(b.Y + (b.Height - ht) / 2), (int)Math.Round(w), (int)Math.Round(ht));
-            h.DrawImage(draw, dst, 0, 0, draw.Width, draw.Height, GraphicsUnit.Pixel, ia);
+            var dst = new Rectangle((int)Math.Round(b.X + (b.Width - w) / 2), (int)Math.Round(b.Y + (b.Height - h) / 2), (int)Math.Round(w), (int)Math.Round(h));
+            g.DrawImage(draw, dst, 0, 0, draw.Width, draw.Height, GraphicsUnit.Pixel, ia);
             rot?.Dispose();
             // Each call prints one copy. With 3 copies, pages 1 and 2 ask for more and page 3 ends
             // the job.
