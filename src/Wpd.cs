@@ -13,14 +13,14 @@ using System.IO;
 namespace ZendeNo;
 
 /// <summary>
-/// PTP tunelado por IPortableDevice (WPD).
+/// PTP tunnelled through IPortableDevice (WPD).
 ///
-/// SendCommand carrega qualquer opcode (vendor incl.) com parâmetros 32-bit e
-/// trânsito de dados in/out por contexto.
+/// SendCommand carries any opcode (vendor ones included) with 32-bit parameters and
+/// data in or out by transfer context.
 /// </summary>
 public static class Wpd
 {
-    // ── Guids MTP ──────────────────────────────────────────────────────────
+    // ── MTP Guids ──────────────────────────────────────────────────────────
     private static readonly Guid MtpExt = new("4D545058-1A2E-4106-A357-771E0819FC56");
     private static readonly Guid Common = new("F0422A9C-5DC8-4440-B5BD-5DF28835658A");
     private static readonly Guid Client = new("204D9F0C-2292-4080-9F42-40664E70F859");
@@ -107,7 +107,7 @@ public static class Wpd
         if (hr < 0) throw new InvalidOperationException($"{what} failed (0x{hr:X8})");
     }
 
-    /// <summary>Dispositivos visíveis via WPD.</summary>
+    /// <summary>Devices visible through WPD.</summary>
     public static List<DeviceInfo> List()
     {
         var list = new List<DeviceInfo>();
@@ -122,28 +122,28 @@ public static class Wpd
             Check(mgr.GetDevices(IntPtr.Zero, ref count), "GetDevices");
             if (count == 0) return list;
             // One pointer-sized slot for each device ID string.
-            var ids = Marshal.AllocCoTaskMem((int)count * IntPtr.Size);
-            var ptrs = new List<string>();
+            var slots = Marshal.AllocCoTaskMem((int)count * IntPtr.Size);
+            var ids = new List<string>();
             try
             {
                 // Slots start as zero so that slots the second call leaves unfilled are skipped at
                 // the null check below.
-                for (int i = 0; i < count; i++) Marshal.WriteIntPtr(ids, i * IntPtr.Size, IntPtr.Zero);
-                // c2 keeps the slot count that was allocated, because the second call may change
-                // count. Math.Min then keeps the loop inside the buffer.
-                uint c2 = count;
-                Check(mgr.GetDevices(ids, ref count), "GetDevices");
-                for (int i = 0; i < Math.Min(count, c2); i++)
+                for (int i = 0; i < count; i++) Marshal.WriteIntPtr(slots, i * IntPtr.Size, IntPtr.Zero);
+                // allocated keeps the slot count, because the second call may change count. Math.Min
+                // then keeps the loop inside the buffer.
+                uint allocated = count;
+                Check(mgr.GetDevices(slots, ref count), "GetDevices");
+                for (int i = 0; i < Math.Min(count, allocated); i++)
                 {
-                    var p = Marshal.ReadIntPtr(ids, i * IntPtr.Size);
+                    var p = Marshal.ReadIntPtr(slots, i * IntPtr.Size);
                     // Each ID string is copied into managed memory, then its native block is
                     // freed.
-                    if (p != IntPtr.Zero) { ptrs.Add(Marshal.PtrToStringUni(p) ?? ""); Marshal.FreeCoTaskMem(p); }
+                    if (p != IntPtr.Zero) { ids.Add(Marshal.PtrToStringUni(p) ?? ""); Marshal.FreeCoTaskMem(p); }
                 }
             }
-            finally { Marshal.FreeCoTaskMem(ids); }
+            finally { Marshal.FreeCoTaskMem(slots); }
 
-            foreach (var id in ptrs)
+            foreach (var id in ids)
             {
                 // Uses the same two-call pattern as the ID list. A null buffer returns the needed
                 // length in characters, and a length of 0 or over 4096 gives an empty string. The
@@ -203,22 +203,22 @@ public static class Wpd
         {
             Name = name;
             _dev = Create<IPortableDevice>(CLSID_DeviceFTM);
-            var cv = Create<IPortableDeviceValues>(CLSID_Values);
+            var clientInfo = Create<IPortableDeviceValues>(CLSID_Values);
             // The return codes of these client-information setters are not checked; only Open is.
             var k = CLIENT_NAME;
-            cv.SetStringValue(ref k, "ZendeNo");
+            clientInfo.SetStringValue(ref k, "ZendeNo");
             k = CLIENT_MAJOR;
-            cv.SetUnsignedIntegerValue(ref k, 1);
+            clientInfo.SetUnsignedIntegerValue(ref k, 1);
             k = CLIENT_MINOR;
-            cv.SetUnsignedIntegerValue(ref k, 0);
+            clientInfo.SetUnsignedIntegerValue(ref k, 0);
             k = CLIENT_REV;
-            cv.SetUnsignedIntegerValue(ref k, 0);
+            clientInfo.SetUnsignedIntegerValue(ref k, 0);
             k = CLIENT_QOS;
-            cv.SetUnsignedIntegerValue(ref k, 0x00020000);
+            clientInfo.SetUnsignedIntegerValue(ref k, 0x00020000);
             k = CLIENT_ACCESS;
-            cv.SetUnsignedIntegerValue(ref k, 0xC0000000);
+            clientInfo.SetUnsignedIntegerValue(ref k, 0xC0000000);
             // A failed Open throws from the constructor, so no Transport is returned.
-            Check(_dev.Open(pnpId, cv), "Open camera");
+            Check(_dev.Open(pnpId, clientInfo), "Open camera");
             // Read once here, and left empty if the query fails.
             VendorOpcodes = ReadVendorOps();
         }
@@ -325,7 +325,7 @@ public static class Wpd
         /// </summary>
         public PtpResult Execute(ushort opcode, uint[] args, byte[]? dataOut = null, bool readData = false)
         {
-            // Comando sem transferência de dados → NoData
+            // Command without a data transfer → NoData
             if (dataOut == null && !readData)
             {
                 var p = Cmd(ID_NO_DATA);
@@ -448,7 +448,7 @@ public static class Wpd
         }
     }
 
-    // ── COM interfaces (PortableDeviceFTM; subconjunto) ────────────────────
+    // ── COM interfaces (PortableDeviceFTM; subset) ────────────────────
 
     [ComImport, Guid("a1567595-4c2f-4574-a6fa-ecef917b9a40"),
      InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
