@@ -233,7 +233,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    static JsonNode Do(Action a) { a(); return (JsonNode?)true; }
+    static JsonNode Do(Action a) { a(); return true; }
     static string Str(JsonObject a, string k) =>
         a[k]?.GetValue<string>() ?? throw new InvalidOperationException($"missing {k}");
 
@@ -246,7 +246,7 @@ public sealed partial class MainForm : Form
             _keys.Enabled = on && _set.BlockKeys;
         });
         Log.Info("kiosk", on ? "booth started" : "operator mode");
-        return (JsonNode?)on;
+        return on;
     }
 
     JsonObject State() => new()
@@ -276,7 +276,7 @@ public sealed partial class MainForm : Form
         _set.AdminPin = pin;
         _set.Save();
         _set = Settings.Load();
-        return (JsonNode?)true;
+        return true;
     }
 
     static string FfmpegExe => Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
@@ -381,17 +381,16 @@ public sealed partial class MainForm : Form
     async Task<JsonNode> VideoFfmpeg(JsonObject a)
     {
         if (!File.Exists(FfmpegExe)) throw new InvalidOperationException("ffmpeg missing");
-        var tmp = Paths.Dir(Path.Combine(Paths.Data, $"tmp-video"));   // own dir so we never touch photos
+        var tmp = Paths.Dir(Path.Combine(Paths.Data, "tmp-video"));   // own dir so we never touch photos
         foreach (var f in Directory.GetFiles(tmp))
             try { if (File.GetLastWriteTime(f) < DateTime.Now.AddHours(-2)) File.Delete(f); } catch { }
         var n = $"{DateTime.Now:HHmmss-fff}";
-        var inp = Path.Combine(tmp, n + "-in") + "";
+        var inp = Path.Combine(tmp, n + "-in");
         var ov = Path.Combine(tmp, n + "-ov");
         var outp = Path.Combine(tmp, n + "-out.mp4");
         var timeout = a["timeout"]?.GetValue<int>() ?? 180000;
         var sw = System.Diagnostics.Stopwatch.StartNew();
-        string inp2;
-        inp2 = WriteDataUrl(a["input"]?.GetValue<string>(), inp);
+        var inp2 = WriteDataUrl(a["input"]?.GetValue<string>(), inp);
         var ovUrl = a["overlay"]?.GetValue<string>();
         var ov2 = string.IsNullOrEmpty(ovUrl) ? "" : WriteDataUrl(ovUrl, ov);
         var music = MusicPath(a["music"]?.GetValue<string>());
@@ -710,10 +709,10 @@ public sealed partial class MainForm : Form
 
     async Task<JsonNode> Webhook(JsonObject a)
     {
-        if (!Integrations.On("webhook")) return (JsonNode)false;
+        if (!Integrations.On("webhook")) return false;
         await _outbox.Add(new JsonObject { ["type"] = "webhook", ["name"] = Str(a, "name"), ["data"] = a["data"]?.DeepClone() },
             a["wait"]?.GetValue<bool>() ?? false);
-        return (JsonNode?)true;
+        return true;
     }
 
     // Sends a real test through the chosen integration.
@@ -774,7 +773,7 @@ public sealed partial class MainForm : Form
             new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json"));
         var res = JsonNode.Parse(await r.Content.ReadAsStringAsync()) as JsonObject ?? new();
         if (res["ok"]?.GetValue<bool>() != true) throw new InvalidOperationException(res["error"]?.GetValue<string>() ?? $"http_{(int)r.StatusCode}");
-        return (JsonNode?)true;
+        return true;
     }
 
     internal static string? RegistryString(Microsoft.Win32.RegistryKey root, string path)
@@ -822,6 +821,6 @@ public sealed partial class MainForm : Form
         }
         else args = "\"" + root + "\"";
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", args) { UseShellExecute = true });
-        return (JsonNode?)true;
+        return true;
     }
 }
