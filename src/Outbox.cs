@@ -173,7 +173,7 @@ public sealed class Outbox {
       // A job matches on either its gallery mediaId or its mid; jobs in any state count, and
       // entries with no path are dropped.
       return _jobs.OfType<JsonObject>()
-        .Where(j => { var id = j["mediaId"]?.GetValue<string>(); var m = j["mid"]?.GetValue<string>(); return (id != null && ids.Contains(id)) || (m != null && ids.Contains(m)); })
+        .Where(j => { var mediaId = j["mediaId"]?.GetValue<string>(); var mid = j["mid"]?.GetValue<string>(); return (mediaId != null && ids.Contains(mediaId)) || (mid != null && ids.Contains(mid)); })
         .Select(j => j["path"]?.GetValue<string>() ?? "")
         .Where(p => p.Length > 0).ToList();
     }
@@ -190,10 +190,10 @@ public sealed class Outbox {
       // while looping.
       var gone = _jobs.OfType<JsonObject>().Where(j => string.Equals(j["path"]?.GetValue<string>(), path, StringComparison.OrdinalIgnoreCase)).ToList();
       foreach (var j in gone) {
-        var mid = j["mediaId"]?.GetValue<string>();
-        var id = j["mid"]?.GetValue<string>();
+        var mediaId = j["mediaId"]?.GetValue<string>();
+        var mid = j["mid"]?.GetValue<string>();
+        if (!string.IsNullOrEmpty(mediaId)) ids.Add(mediaId);
         if (!string.IsNullOrEmpty(mid)) ids.Add(mid);
-        if (!string.IsNullOrEmpty(id)) ids.Add(id);
         _jobs.Remove(j);
       }
       // Saves only when something was removed; the returned list is empty when no job had that
@@ -269,8 +269,8 @@ public sealed class Outbox {
       rq.Headers.Add("x-mb-fp", _lic.Fingerprint);
       // The event name is escaped so characters outside ASCII fit in a header value.
       rq.Headers.Add("x-mb-event", Uri.EscapeDataString(job["event"]?.GetValue<string>() ?? ""));
-      var emitId = job["mid"]?.GetValue<string>();
-      if (emitId is { Length: > 0 }) rq.Headers.Add("x-mb-mid", emitId);
+      var mid = job["mid"]?.GetValue<string>();
+      if (mid is { Length: > 0 }) rq.Headers.Add("x-mb-mid", mid);
       var r = await Post(rq); // throws while offline => stays in the queue
       JsonNode copy;
       lock (_gate) {
@@ -378,7 +378,7 @@ public sealed class Outbox {
     var code = (int)r.StatusCode;
     // Unlike Post, 409 here is permanent too; only 429 among 4xx retries, and other non-2xx
     // statuses retry as http_NNN, not as offline, so the run goes on to the next job.
-    if (code is >= 400 and < 500 and not 429) throw new PermanentException($"http_{(int)r.StatusCode}");
+    if (code is >= 400 and < 500 and not 429) throw new PermanentException($"http_{code}");
     if (!r.IsSuccessStatusCode) throw new Exception($"http_{code}"); // 5xx: the venue's server, retry
   }
 
