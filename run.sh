@@ -29,6 +29,9 @@ services() {
     fi
     trust=/usr/local/share/ca-certificates/zendeno-smtp.crt
     cmp -s "$work/smtp.crt" "$trust" || { cp "$work/smtp.crt" "$trust"; update-ca-certificates >/dev/null; }
+    # Mono's hook there drops a replaced certificate from Mono's store together with the new one of the
+    # same subject; a second pass of its cert-sync puts the trusted one back.
+    cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
 }
 
 case "${1:-}" in
